@@ -33,7 +33,8 @@ namespace Autodesk.Inventor.WebBrowser
         public double Width { get; set; }
         public double Height { get; set; }
         public bool Veiled { get; set; }
-        /// <summary>A colour, a pair of colours, or an image path; never a Color field (see README).</summary>
+        /// <summary>A colour, a pair of colours, or an image path: kept as object, since a Color field
+        /// would stop the class from loading where WPF is missing.</summary>
         public object Veil { get; private set; }
 
         private bool CanGoBack => m_current > 0;
