@@ -321,7 +321,7 @@ namespace Autodesk.Inventor.WebBrowserBridge
         {   
             // Request layout: an Int32 count followed by that many strings. A negative count makes
             // the List capacity throw before any string is read.
-            int numberOfFiles = (int)input.ReadInt32();
+            int numberOfFiles = input.ReadInt32();
 
             // changed from array as this will be slow (HB-9976)
             var vectorOfFileMsgs = new List<string>(numberOfFiles);  

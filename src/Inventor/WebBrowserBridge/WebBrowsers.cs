@@ -101,13 +101,13 @@ namespace Autodesk.Inventor.WebBrowserBridge
             {
                 // Ownership passes to the registry only on success; when Register refuses the key
                 // or the instance, the new browser is disposed here so it does not leak.
-                if (!Register(key, browser)) { ((System.IDisposable?)browser)?.Dispose(); return; }
+                if (!Register(key, browser)) { browser.Dispose(); return; }
                 browser.Initialize();
                 return;
             }
             // Falls back to the user control when no manager supplies a browser for the key.
             var uc = new InvWebBrowserUserControl();
-            if (!Register(key, uc)) { uc?.Dispose(); return; }
+            if (!Register(key, uc)) { uc.Dispose(); return; }
             var javascriptObjectName = "Zalrimex_neutronJavaScriptObject";
             uc.InitializeLegacySingleSite(javascriptObjectName, null, false);
         }
@@ -141,7 +141,7 @@ namespace Autodesk.Inventor.WebBrowserBridge
 
         public static void DisposeBrowser(string key)
         {
-            ((System.IDisposable?)Unregister(key))?.Dispose();
+            Unregister(key)?.Dispose();
         }
 
         /// <summary>
