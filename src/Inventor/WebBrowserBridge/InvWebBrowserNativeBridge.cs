@@ -100,8 +100,7 @@ namespace Autodesk.Inventor.WebBrowserBridge
         [MessageHandlerEx]
         private void IsKeyRegistered(string key, BinaryWriter output)
         {
-            bool bRegistered = WebBrowsers.IsKeyRegistered(key);
-            output.Write(bRegistered);
+            output.Write(WebBrowsers.IsKeyRegistered(key));
         }
         [MessageHandlerEx]
         private void GetKeys(BinaryWriter output)
@@ -249,9 +248,7 @@ namespace Autodesk.Inventor.WebBrowserBridge
         [MessageHandlerEx]
         private void GetWebViewCommandLineArguments(BinaryWriter output)
         {   
-            var res = Autodesk.Inventor.WebBrowser.ModuleInterface.GetWebBrowserCommandLineArguments();
-
-            output._WriteString(res);
+            output._WriteString(Autodesk.Inventor.WebBrowser.ModuleInterface.GetWebBrowserCommandLineArguments());
         }
 
         [MessageHandlerEx]
@@ -264,15 +261,13 @@ namespace Autodesk.Inventor.WebBrowserBridge
         [MessageHandlerEx]
         private void LoggedIntoVaultServer(BinaryWriter output)
         {
-            bool logedIn = HomeBaseVaultCommands.LoggedIntoVaultServer();
-            output.Write(logedIn);
+            output.Write(HomeBaseVaultCommands.LoggedIntoVaultServer());
         }
 
         [MessageHandlerEx]
         private void HaveVaultBulkData(BinaryWriter output)
         {
-            bool bHaveVaultBulkData = HomeBaseVaultCommands.HaveVaultBulkData();
-            output.Write(bHaveVaultBulkData);
+            output.Write(HomeBaseVaultCommands.HaveVaultBulkData());
         }
 
         [MessageHandlerEx]
@@ -284,8 +279,7 @@ namespace Autodesk.Inventor.WebBrowserBridge
         [MessageHandlerEx]
         private void GetVaultIconsCount(BinaryWriter output)
         {
-            int getVaultIconsCount = HomeBaseVaultCommands.GetVaultIconsCount();
-            output.Write(getVaultIconsCount);
+            output.Write(HomeBaseVaultCommands.GetVaultIconsCount());
         }
 
 
@@ -355,8 +349,7 @@ namespace Autodesk.Inventor.WebBrowserBridge
         [MessageHandlerEx]
         private void GetVaultPropertyColumnCount(BinaryWriter output)
         {
-            int propertyColumnCount = HomeBaseVaultCommands.GetVaultPropertyColumnCount();
-            output.Write(propertyColumnCount);
+            output.Write(HomeBaseVaultCommands.GetVaultPropertyColumnCount());
         }
 
         [MessageHandlerEx]

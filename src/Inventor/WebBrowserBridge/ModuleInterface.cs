@@ -6,9 +6,8 @@ namespace Autodesk.Inventor.WebBrowserBridge
     {
         public static bool Initialize()
         {
-            // The factory registers itself in its constructor, so the unused local is needed only
-            // to trigger that registration.
-            var f = new InvWebBrowserNativeBridge.Factory();
+            // The factory registers itself in its constructor.
+            new InvWebBrowserNativeBridge.Factory();
             return true;
         }
     }
