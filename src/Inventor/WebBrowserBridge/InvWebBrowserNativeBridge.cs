@@ -318,16 +318,16 @@ namespace Autodesk.Inventor.WebBrowserBridge
             int numberOfFiles = input.ReadInt32();
 
             // changed from array as this will be slow (HB-9976)
-            var vectorOfFileMsgs = new List<string>(numberOfFiles);  
+            var fileNames = new List<string>(numberOfFiles);  
             for(int i = 0; i < numberOfFiles; i++)
             {
-                vectorOfFileMsgs.Add(input._ReadString());
+                fileNames.Add(input._ReadString());
             }
 
             List<String> vaultValidVersionPath = new List<String>();
             List<String> vaultDisplayVersionPath = new List<String>();
 
-            bool bRetVal = HomeBaseVaultCommands.GetVaultStatusOfFiles(vectorOfFileMsgs, vaultValidVersionPath, vaultDisplayVersionPath);
+            bool bRetVal = HomeBaseVaultCommands.GetVaultStatusOfFiles(fileNames, vaultValidVersionPath, vaultDisplayVersionPath);
             // Reply layout matches the bulk query: a bool, then only on success two count-prefixed
             // string lists, valid version paths first.
             output.Write(bRetVal);
@@ -368,13 +368,13 @@ namespace Autodesk.Inventor.WebBrowserBridge
             List<String> propNames    = new List<String>();
             List<String> propDisplayNames = new List<String>();
             
-            int vlProperties = HomeBaseVaultCommands.GetVaultPropertyColumns(propNames, propDisplayNames);
+            int propertyCount = HomeBaseVaultCommands.GetVaultPropertyColumns(propNames, propDisplayNames);
             
             // A single count covers both lists. All names come first, then all display names, so
             // the receiver expects both lists to have this count.
-            output.Write(vlProperties);
+            output.Write(propertyCount);
             
-            if (vlProperties > 0)
+            if (propertyCount > 0)
             {                
                 propNames.ForEach(x => {
                     output._WriteString(x);
